@@ -21,7 +21,7 @@ namespace Encore.MediaController
         private const int CHECK_FOR_READERS_INTERVAL = 10 * 1000;
 
         /// <summary>
-        /// Set by the polling thread when it starts and cleared by Dispose to end the loop.
+        /// Set by the constructor before the polling thread starts and cleared by Dispose to end the loop.
         /// </summary>
         private bool isActive = false;
         /// <summary>
@@ -123,6 +123,7 @@ namespace Encore.MediaController
             }
 
             //Look for readers
+            isActive = true;
             Thread findReaderThread = new Thread(CheckForReaders);
             // The thread is not marked as a background thread, so it keeps the process alive until
             // Dispose ends the loop.
@@ -231,7 +232,6 @@ namespace Encore.MediaController
         /// </summary>
         void CheckForReaders()
         {
-            isActive = true;
             while (isActive)
             {
                 try

@@ -721,6 +721,11 @@ namespace Encore.MediaController
             return status;
         }
 
+        public override void Dispose()
+        {
+            _isRunning = false;
+        }
+
         public override MediaControllerStatus CheckCardForErrors()
         {
             if (RICardPresent)
@@ -747,7 +752,7 @@ namespace Encore.MediaController
                 }
                 foreach (string devicePath in devices)
                 {
-                    string devName = devicePath.Remove(0, (devicePath.LastIndexOf(@"\") + 1));
+                    string devName = devicePath.Remove(0, (devicePath.LastIndexOf(Path.DirectorySeparatorChar) + 1));
                     if (IsDeviceIdentifierValid(devName))
                     {
                         deviceIdentifiers.Add(devName);
