@@ -1121,7 +1121,7 @@ namespace Encore.MediaController
 
             if (!shorthandPropertyFileExists && !normalPropertyFileExists)
             {
-                MediaControllerLogger.LogError("Corrupted folder: No properties file found. Directory is : " + Path.GetDirectoryName(propertiesFilePath), null, GetType());
+                MediaControllerLogger.LogError("Corrupted folder: No properties file found. Directory is : " + Path.GetDirectoryName(filePath), null, GetType());
                 return false;
             }
 
