@@ -15,8 +15,8 @@ namespace Encore.MediaController.HardwareLogic
     {
         #region Fields
 
-        public const string SD_READERS_SETTING = "MEDIACONTROLLER_SD_READERS";
-        public const string SCSI_READERS_SETTING = "MEDIACONTROLLER_SCSI_READERS";
+        private const string SD_READERS_SETTING = "MEDIACONTROLLER_SD_READERS";
+        private const string SCSI_READERS_SETTING = "MEDIACONTROLLER_SCSI_READERS";
 
         private static DirectCommunicator _instance;
         private static readonly object _padlock = new object();
