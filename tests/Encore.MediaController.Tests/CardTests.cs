@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using Encore.MediaController.Common;
 using Xunit;
@@ -155,7 +154,8 @@ namespace Encore.MediaController.Tests
                 int id = Card.IdOf(controller, card);
                 Assert.Equal(MediaControllerStatus.Success, controller.InitializeMedia(id, DeviceMediaClass.TrilogySDCard));
                 Assert.Equal(MediaControllerStatus.Success, controller.InitializeMedia(id, DeviceMediaClass.P_SeriesSDCard));
-                Assert.Equal(new[] { "P-Series", "Trilogy" }, new[] { Path.Combine(card, "P-Series"), Path.Combine(card, "Trilogy") }.Where(Directory.Exists).Select(Path.GetFileName));
+                Assert.True(Directory.Exists(Path.Combine(card, "P-Series")));
+                Assert.True(Directory.Exists(Path.Combine(card, "Trilogy")));
 
                 Card.Write(card, "Trilogy/kept.txt", "x");
                 Assert.Equal(MediaControllerStatus.SdReaderFail, controller.UninitializeMedia(id, DeviceMediaClass.TrilogySDCard));
