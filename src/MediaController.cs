@@ -23,13 +23,13 @@ namespace Encore.MediaController
         /// <summary>
         /// Set by the constructor before the polling thread starts and cleared by Dispose to end the loop.
         /// </summary>
-        private bool isActive = false;
+        private volatile bool isActive = false;
         /// <summary>
         /// The list of readers found while browsing.  
         /// </summary>
         private Dictionary<DeviceDescriptor, GenericReader> riReadersList;
         /// <summary>
-        /// Guards riReadersList during scans and enumeration. GetReader itself takes no lock.
+        /// Guards riReadersList during scans, lookups and enumeration.
         /// </summary>
         private readonly object readerListLock = new object();
         /// <summary>
@@ -141,12 +141,15 @@ namespace Encore.MediaController
         private GenericReader GetReader(int mediaID)
         {
             GenericReader ret = null;
-            foreach (GenericReader reader in riReadersList.Values)
+            lock (readerListLock)
             {
-                if (reader.ReaderID == mediaID)
+                foreach (GenericReader reader in riReadersList.Values)
                 {
-                    ret = reader;
-                    break;
+                    if (reader.ReaderID == mediaID)
+                    {
+                        ret = reader;
+                        break;
+                    }
                 }
             }
 
@@ -722,6 +725,7 @@ namespace Encore.MediaController
                     // callback.
                     logContainer.MediaID = 0;
                     logContainer.LogType = logTypeToRead;
+                    reader.Dispose();
                 }
                 else
                 {
@@ -1544,15 +1548,18 @@ namespace Encore.MediaController
             isActive = false;
 
             //Get rid of all readers
-            foreach (GenericReader reader in riReadersList.Values)
+            lock (readerListLock)
             {
-                // Handlers are detached before disposal so that a reader cannot raise events back
-                // into this controller while it shuts down.
-                reader.ProgressEvent -= ProgressEvent;
-                reader.CardInsertedEvent -= CardInsertedEvent;
-                reader.CardRemovedEvent -= CardRemovedEvent;
-                reader.ReaderDoneReadingEvent -= DoneReadingEvent;
-                reader.Dispose();
+                foreach (GenericReader reader in riReadersList.Values)
+                {
+                    // Handlers are detached before disposal so that a reader cannot raise events back
+                    // into this controller while it shuts down.
+                    reader.ProgressEvent -= ProgressEvent;
+                    reader.CardInsertedEvent -= CardInsertedEvent;
+                    reader.CardRemovedEvent -= CardRemovedEvent;
+                    reader.ReaderDoneReadingEvent -= DoneReadingEvent;
+                    reader.Dispose();
+                }
             }
 
 

@@ -283,7 +283,7 @@ namespace Encore.MediaController
         private readonly IMediaControllerCommunicator _hardwareCommunicator;
         private DeviceStatus _deviceStatus = DeviceStatus.MediaStatusUnknown;
         private Thread _mediaStatusThread;
-        private bool _isRunning;
+        private volatile bool _isRunning;
         private bool _isBasicData;
         #endregion Constants & Fields
 
@@ -2834,9 +2834,7 @@ namespace Encore.MediaController
         }
 
         /// <summary>
-        /// The XML is built in a string and then encoded as UTF-8 with a byte order mark. The
-        /// writer's own settings are not passed to XmlWriter.Create, so the indent setting has no
-        /// effect.
+        /// The XML is written indented, as UTF-8 with a byte order mark, and then to the card.
         /// </summary>
         private bool WriteEncoreFile(Dictionary<string, string> keyVal)
         {
@@ -2847,8 +2845,8 @@ namespace Encore.MediaController
                 XmlWriterSettings ws = new XmlWriterSettings();
                 ws.Indent = true;
                 ws.Encoding = new UTF8Encoding(true);
-                StringBuilder xmlString = new StringBuilder();
-                using (XmlWriter xmlOut = XmlWriter.Create(xmlString))
+                MemoryStream xmlBytes = new MemoryStream();
+                using (XmlWriter xmlOut = XmlWriter.Create(xmlBytes, ws))
                 {
                     xmlOut.WriteStartElement("encore");
                     xmlOut.WriteAttributeString("ver", "1.0");
@@ -2858,7 +2856,7 @@ namespace Encore.MediaController
                     }
                     xmlOut.WriteEndElement();
                     xmlOut.Flush();
-                    status = _hardwareCommunicator.WriteFile(_device, encoreFilePath, ws.Encoding.GetBytes(xmlString.ToString()));
+                    status = _hardwareCommunicator.WriteFile(_device, encoreFilePath, xmlBytes.ToArray());
                 }
             }
             catch
@@ -3041,7 +3039,7 @@ namespace Encore.MediaController
                 byte[] encoreFileData = _hardwareCommunicator.ReadFile(_device, encoreFilePath);
                 try
                 {
-                    StringReader sr = new StringReader(Encoding.UTF8.GetString(encoreFileData, 0, encoreFileData.Length));
+                    StreamReader sr = new StreamReader(new MemoryStream(encoreFileData));
                     using (XmlReader reader = XmlReader.Create(sr))
                     {
                         while (reader.Read())
@@ -3057,7 +3055,7 @@ namespace Encore.MediaController
                                 {
                                     // A repeated element name makes Add throw, which stops reading
                                     // and leaves the map partial.
-                                    encoreSettings.Add(reader.Name, reader.ReadElementContentAsString(reader.Name, reader.NamespaceURI));
+                                    encoreSettings.Add(reader.Name, reader.ReadString());
                                 }
                             }
                         }

@@ -72,6 +72,7 @@ namespace Encore.MediaController.Tests
         {
             string card = Card.NewSdCard();
             string root = Path.Combine(card, "P-Series");
+            Card.Write(card, "P-Series/encore.txt", "<encore ver=\"1.0\"><guid>old</guid><clinic>c1</clinic><site>s1</site></encore>");
             MediaController controller = Card.Start(card, null);
             try
             {
@@ -85,7 +86,10 @@ namespace Encore.MediaController.Tests
                 Assert.Equal(MediaControllerStatus.Success, controller.WriteSettings(id, settings, true));
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(root, "use.005")));
                 Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(Path.Combine(root, "reuse.007")));
-                Assert.Contains("<guid>guid-1</guid>", File.ReadAllText(Path.Combine(root, "encore.txt")));
+                string encore = File.ReadAllText(Path.Combine(root, "encore.txt"));
+                Assert.Contains("<guid>guid-1</guid>", encore);
+                Assert.Contains("<clinic>c1</clinic>", encore);
+                Assert.Contains("<site>s1</site>", encore);
 
                 // The second setting cannot be written, so the first one's file is removed again.
                 List<Setting> failing = new List<Setting>
