@@ -1252,16 +1252,16 @@ namespace Encore.MediaController
                         case SupportedCardFormatVersion.VersionOne:
                             // Formats 0 and 1 store a 16-bit CRC in hex without a prefix.
                             ushort crc16CheckSum = Checksum.ComputeCRC(new List<byte>(fileBytes), 0, checkSumIdEndIndex + 1);
-                            ushort _actualCheckSum;
+                            ushort storedCheckSum;
 
-                            if (ushort.TryParse(actualChecksumStr, NumberStyles.HexNumber , CultureInfo.InvariantCulture, out _actualCheckSum))
+                            if (ushort.TryParse(actualChecksumStr, NumberStyles.HexNumber , CultureInfo.InvariantCulture, out storedCheckSum))
                             {
-                                isCrcValid = (_actualCheckSum == crc16CheckSum);
+                                isCrcValid = (storedCheckSum == crc16CheckSum);
                             }
                             else
                             {
                                 isCrcValid = false;
-                                MediaControllerLogger.LogError("Unable to parse stored CRC. : " + _actualCheckSum, null, GetType());
+                                MediaControllerLogger.LogError("Unable to parse stored CRC. : " + storedCheckSum, null, GetType());
                             }
                             break;
 
@@ -1269,21 +1269,21 @@ namespace Encore.MediaController
                             // Format 2 stores a 32-bit CRC in hex that must carry a 0x prefix, for
                             // example "0x1A2B3C4D".
                             uint crc32 = Crc32.ComputeCRC(new List<byte>(fileBytes), 0, checkSumIdEndIndex + 1);
-                            uint _crc32;
+                            uint storedCrc32;
 
                             if (actualChecksumStr.Length > 2)
                             {
                                 if(actualChecksumStr.StartsWith("0x") || actualChecksumStr.StartsWith("0X"))
                                 {
                                     actualChecksumStr = actualChecksumStr.Substring(2);
-                                    if(uint.TryParse(actualChecksumStr, NumberStyles.HexNumber , CultureInfo.InvariantCulture, out _crc32))
+                                    if(uint.TryParse(actualChecksumStr, NumberStyles.HexNumber , CultureInfo.InvariantCulture, out storedCrc32))
                                     {
-                                        isCrcValid = (_crc32 == crc32);
+                                        isCrcValid = (storedCrc32 == crc32);
                                     }
                                     else
                                     {
                                         isCrcValid = false;
-                                        MediaControllerLogger.LogError("Unable to parse stored CRC. : " + _crc32, null, GetType());
+                                        MediaControllerLogger.LogError("Unable to parse stored CRC. : " + storedCrc32, null, GetType());
                                     }
                                 }
                                 else
@@ -2290,10 +2290,10 @@ namespace Encore.MediaController
         /// </summary>
         private static byte[] CreateEncoreErrorPacket(EncoreErrorPacket ID, uint epochTime, byte[] payload)
         {
-            byte[] enclog_Packet_1 = new byte[16];
-            byte[] enclog_Packet_2 = new byte[9];
+            byte[] packetHeader = new byte[16];
+            byte[] packetRecord = new byte[9];
 
-            enclog_Packet_1[0] = 2;//Version.
+            packetHeader[0] = 2;//Version.
             int packetLength = 25 + payload.Length + 2;
             // The size field is 16 bits. A payload that would push the packet over 65535 is
             // dropped, so only the 27-byte envelope is sent, and its length field still states the
@@ -2304,32 +2304,32 @@ namespace Encore.MediaController
                 Array.Resize(ref payload, 0);
             }
             byte[] packetSize = UshortToTwoByte((ushort)packetLength);
-            packetSize.CopyTo(enclog_Packet_1, 1);//Size(2 Bytes)
-            enclog_Packet_1[3] = 0;
-            enclog_Packet_1[4] = 4;//File type
-            enclog_Packet_1[5] = 0;
-            enclog_Packet_1[6] = 4;//Data format.
+            packetSize.CopyTo(packetHeader, 1);//Size(2 Bytes)
+            packetHeader[3] = 0;
+            packetHeader[4] = 4;//File type
+            packetHeader[5] = 0;
+            packetHeader[6] = 4;//Data format.
             // Session ID 0 is used because these synthetic packets belong to no device session.
             byte[] sessionID = UintToFourByte(0);
-            sessionID.CopyTo(enclog_Packet_1, 7);//Session ID.
+            sessionID.CopyTo(packetHeader, 7);//Session ID.
             byte[] epochTimeBytes = UintToFourByte(epochTime);
-            epochTimeBytes.CopyTo(enclog_Packet_1, 11);
+            epochTimeBytes.CopyTo(packetHeader, 11);
 
             // The header's last byte is a BCC over its first 15 bytes, so every header field must
             // be written before this line.
-            enclog_Packet_1[15] = Checksum.CalculateBCC(enclog_Packet_1, 15);
+            packetHeader[15] = Checksum.CalculateBCC(packetHeader, 15);
 
             // The second block is laid out as the ID byte, the epoch time (4 bytes) and the
             // payload length (4 bytes), 9 bytes in all.
-            enclog_Packet_2[0] = (byte)ID;
-            epochTimeBytes.CopyTo(enclog_Packet_2, 1);
+            packetRecord[0] = (byte)ID;
+            epochTimeBytes.CopyTo(packetRecord, 1);
             byte[] payloadLength = UintToFourByte((uint)payload.Length);
-            payloadLength.CopyTo(enclog_Packet_2, 5);
+            payloadLength.CopyTo(packetRecord, 5);
 
             List<byte> combinedBytes = new List<byte>();
 
-            combinedBytes.AddRange(enclog_Packet_1);
-            combinedBytes.AddRange(enclog_Packet_2);
+            combinedBytes.AddRange(packetHeader);
+            combinedBytes.AddRange(packetRecord);
             combinedBytes.AddRange(payload);
 
             // The trailing CRC covers everything after the 16-byte header, that is the 9-byte
@@ -3082,11 +3082,11 @@ namespace Encore.MediaController
         private string GetProperty(MCDevicePropertyNames key, string deviceIdentifier)
         {
             string propVal = string.Empty;
-            Dictionary<MCDevicePropertyNames, string> _properties;
-            if (ValidateAndParsePropertiesFile(deviceIdentifier, out _properties)
-                && _properties.ContainsKey(key))
+            Dictionary<MCDevicePropertyNames, string> properties;
+            if (ValidateAndParsePropertiesFile(deviceIdentifier, out properties)
+                && properties.ContainsKey(key))
             {
-                propVal = _properties[key];
+                propVal = properties[key];
             }
             return propVal;
         }
@@ -3222,13 +3222,11 @@ namespace Encore.MediaController
                 formatVersion = "0";
             }
 
-            int versionTwo = 2;
-            int versionFour = 4;
             if (int.TryParse(formatVersion, out cardVal))
             {
-                if (cardVal == versionFour)
+                if (cardVal == (int)SupportedCardFormatVersion.VersionFour)
                 {
-                    cardVal = versionTwo;
+                    cardVal = (int)SupportedCardFormatVersion.VersionTwo;
                 }
                 if (Enum.IsDefined(typeof(SupportedCardFormatVersion), cardVal))
                 {
